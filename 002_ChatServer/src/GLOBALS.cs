@@ -20,6 +20,10 @@ namespace ChatServer
         public const int PLAYER_RESURRECT_TIME = 6 * 30;
 
         public const int ITEM_TYPE_SPAWN_POSITION = 13;
+        /// <summary>
+        /// The gun in slot 0, which every player owns.
+        /// </summary>
+        public const int GUN_DEFAULT_LAYER0 = 0;
 
         /// <summary>
         /// These shared one-element buffers make the casts unsafe to call from several threads at
@@ -55,5 +59,45 @@ namespace ChatServer
 
         public static Cube[] cubes = new Cube[MAX_CUBES];
 
+    }
+
+    /// <summary>
+    /// The first byte of every data message, as the client reads and writes it.
+    /// </summary>
+    public enum MsgID : byte
+    {
+        PLAYER_CONNECTED = 0x00,
+        SEND_OWN_NAME = 0x00,
+        SEND_OTHER_PLAYER_NAME = 0x01,
+        PROXY = 0x02,
+        STAMP1 = 0x03,
+        CHAT_TEXT = 0x04,
+        MOVEMENT = 0x05,
+        PLAYER_KILLED = 0x06,
+        FRAGS = 0x07,
+        VOXEL_CHANGE = 0x0a,
+        VOXEL_CHANGE_BROADCAST = 0x0b,
+        SEND_CUBES_DATA = 0x0c,
+        ITEM1 = 0x0d,
+        ITEM_CHANGE_STATE = 0x0e,
+        PLAYER_CHANGE_GUN = 0x0f,
+        PLAYER_HIT = 0x10,
+        PLAYER_SHOT = 0x11
+    }
+
+    public enum ITEM_COMMAND : byte
+    {
+        DISABLE = 0,
+        ENABLE = 1,
+        CHANGE_TYPE = 2,
+        REMOVE = 3
+    }
+
+    public static class ITEM_TYPE
+    {
+        /// <summary>
+        /// A spawn point: nobody picks it up.
+        /// </summary>
+        public const byte loses_interest_in_killing = GLOBALS.ITEM_TYPE_SPAWN_POSITION;
     }
 }

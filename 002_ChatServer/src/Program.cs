@@ -509,6 +509,7 @@ namespace ChatServer
 									if (all.Count > 0)
 									{
 										NetOutgoingMessage om = s_server.CreateMessage();
+										om.Write( (byte) ( MsgID.CHAT_TEXT ) );
 										om.Write( (NetUtility.ToHexString(msg.SenderConnection.RemoteUniqueIdentifier) + " said: " + chat) );
 										s_server.SendMessage(om , all, NetDeliveryMethod.ReliableOrdered, 0);
 									}
