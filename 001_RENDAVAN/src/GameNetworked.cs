@@ -194,6 +194,7 @@ namespace _RENDAVAN
 
         void Output(string text)
         {
+            Console.WriteLine(text);
         }
 
         /// <summary>
@@ -3096,7 +3097,7 @@ namespace _RENDAVAN
                     if (currentMouseState.RightButton == ButtonState.Pressed &&
                         oldMouseState.RightButton == ButtonState.Released)
                     {
-                        int type = 1;
+                        int type = currentTileType;
                         // oldKeyState still holds the previous frame here, because the keyboard is
                         // read further down. Shift is therefore judged one frame late.
                         if (oldKeyState.IsKeyDown(Keys.LeftShift) || oldKeyState.IsKeyDown(Keys.RightShift))

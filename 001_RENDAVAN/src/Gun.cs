@@ -6,6 +6,13 @@ using Microsoft.Xna.Framework.Audio;
 namespace _RENDAVAN
 {
     //=========================================================
+    //a gun fires only when ready; switching guns plays the switch animation first
+    public enum GunState
+    {
+        GUN_STATE_READY,
+        GUN_STATE_SWITCHING_GUNS
+    }
+    //=========================================================
     public class Gun
     {
         //---------------------------------------------------------

@@ -5,6 +5,9 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace _RENDAVAN
 {
+    //the update function a particle runs every frame: BasicUpdate, TrailUpdate, FlashUpdate or BulletUpdate
+    public delegate void updateDel(Particle p);
+
     //similar to bullet class
     public class Particle
     {
