@@ -377,7 +377,7 @@ namespace Tests
                 client.Set("playerIsDead", true);
                 client.Invoke("ResurrectPlayer");
                 Vector3 pos = client.Me.pos;
-                Assert.True(pos.Y == 0 && Math.Abs(pos.X) <= 60 && Math.Abs(pos.Z) <= 60, "a random spot " + pos);
+                Assert.True(pos.Y == 0 && Math.Abs(pos.X) <= 60 && Math.Abs(pos.Z) <= 60, "a random spot");
 
                 Item spawn = new Item(50, -90, 70, 6f, 6f) { type = 13, currentCubeIndex = 6, currentRotation = Matrix.CreateRotationX(MathHelper.Pi / 2) };
                 client.Items[31] = spawn;

@@ -4,11 +4,11 @@ using System.IO;
 
 namespace Lidgren.Network
 {
-    public enum NetDeliveryMethod : byte { Unknown, Unreliable, UnreliableSequenced, ReliableUnordered, ReliableSequenced, ReliableOrdered }
+    public enum NetDeliveryMethod : byte { Unreliable, ReliableUnordered, ReliableOrdered }
 
-    public enum NetIncomingMessageType { Error, StatusChanged, Data, VerboseDebugMessage, DebugMessage, WarningMessage, ErrorMessage }
+    public enum NetIncomingMessageType { StatusChanged, Data, VerboseDebugMessage, DebugMessage, WarningMessage, ErrorMessage }
 
-    public enum NetConnectionStatus : byte { None, InitiatedConnect, Connected, Disconnecting, Disconnected }
+    public enum NetConnectionStatus : byte { InitiatedConnect, Connected, Disconnected }
 
     public static class NetUtility
     {

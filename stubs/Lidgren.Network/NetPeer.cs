@@ -45,9 +45,8 @@ namespace Lidgren.Network
         public IPEndPoint RemoteEndPoint { get; private set; }
         public NetConnectionStatus Status { get; internal set; } = NetConnectionStatus.InitiatedConnect;
 
-        internal void Send(FrameKind kind, NetOutgoingMessage body, bool now)
+        internal void Send(FrameKind kind, byte[] data, bool now)
         {
-            byte[] data = body.ToArray();
             byte[] frame = new byte[5 + data.Length];
             BitConverter.GetBytes(data.Length + 1).CopyTo(frame, 0);
             frame[4] = (byte)kind;
@@ -149,8 +148,9 @@ namespace Lidgren.Network
             frame.Write((byte)method);
             frame.Write((byte)sequenceChannel);
             frame.Write(msg.ToArray());
+            byte[] data = frame.ToArray();
             foreach (NetConnection recipient in recipients)
-                recipient.Send(FrameKind.Data, frame, Configuration.AutoFlushSendQueue);
+                recipient.Send(FrameKind.Data, data, Configuration.AutoFlushSendQueue);
         }
 
         public void FlushSendQueue()
@@ -184,7 +184,7 @@ namespace Lidgren.Network
         {
             NetOutgoingMessage goodbye = new NetOutgoingMessage();
             goodbye.Write(reason);
-            connection.Send(FrameKind.Goodbye, goodbye, true);
+            connection.Send(FrameKind.Goodbye, goodbye.ToArray(), true);
             Drop(connection, reason);
         }
 
@@ -215,7 +215,7 @@ namespace Lidgren.Network
                 if (connections.Count >= Configuration.MaximumConnections)
                     return false;
                 if (welcome != null)
-                    connection.Send(FrameKind.Welcome, welcome, true);
+                    connection.Send(FrameKind.Welcome, welcome.ToArray(), true);
                 connection.Status = NetConnectionStatus.Connected;
                 connections.Add(connection);
             }
@@ -322,7 +322,7 @@ namespace Lidgren.Network
                 {
                     NetOutgoingMessage goodbye = new NetOutgoingMessage();
                     goodbye.Write(refusal);
-                    connection.Send(FrameKind.Goodbye, goodbye, true);
+                    connection.Send(FrameKind.Goodbye, goodbye.ToArray(), true);
                     connection.Close();
                     return;
                 }
@@ -364,7 +364,7 @@ namespace Lidgren.Network
                     hello.Write(Configuration.AppIdentifier);
                     hello.Write(UniqueIdentifier);
                     hello.Write(hailMessage.ToArray());
-                    connection.Send(FrameKind.Hello, hello, true);
+                    connection.Send(FrameKind.Hello, hello.ToArray(), true);
                     byte[] frame = connection.ReadFrame() ?? throw new EndOfStreamException("Connection closed");
                     NetIncomingMessage answer = new NetIncomingMessage(NetIncomingMessageType.Data, connection, frame, 1);
                     if (frame[0] != (byte)FrameKind.Welcome)

@@ -11,7 +11,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace Microsoft.Xna.Framework
 {
-    public enum PlayerIndex { One, Two, Three, Four }
+    public enum PlayerIndex { One }
 
     public class GameTime
     {
@@ -31,9 +31,7 @@ namespace Microsoft.Xna.Framework
 
     public class DrawableGameComponent : IGameComponent
     {
-        public DrawableGameComponent(Game game) { Game = game; }
-
-        public Game Game { get; private set; }
+        public DrawableGameComponent(Game game) { }
 
         public virtual void Initialize() { }
         public virtual void Update(GameTime gameTime) { }

@@ -13,15 +13,15 @@ using System.Runtime.InteropServices;
 namespace Microsoft.Xna.Framework.Graphics
 {
     [Flags]
-    public enum ClearOptions { Target = 1, DepthBuffer = 2, Stencil = 4 }
-    public enum CompareFunction { Always, Never, Less, LessEqual, Equal, GreaterEqual, Greater, NotEqual }
-    public enum CullMode { None, CullClockwiseFace, CullCounterClockwiseFace }
-    public enum DepthFormat { None, Depth16, Depth24, Depth24Stencil8 }
+    public enum ClearOptions { Target = 1, Stencil = 4 }
+    public enum CompareFunction { Always, Equal }
+    public enum CullMode { None, CullCounterClockwiseFace }
+    public enum DepthFormat { Depth24Stencil8 }
     public enum FillMode { Solid, WireFrame }
-    public enum PrimitiveType { TriangleList, TriangleStrip, LineList, LineStrip }
-    public enum SpriteEffects { None, FlipHorizontally, FlipVertically }
-    public enum SpriteSortMode { Deferred, Immediate, Texture, BackToFront, FrontToBack }
-    public enum StencilOperation { Keep, Zero, Replace, Increment, Decrement, IncrementSaturation, DecrementSaturation, Invert }
+    public enum PrimitiveType { TriangleList, LineList }
+    public enum SpriteEffects { None }
+    public enum SpriteSortMode { Immediate }
+    public enum StencilOperation { Keep, IncrementSaturation, DecrementSaturation }
     public enum SurfaceFormat { Color }
 
     public class BlendState

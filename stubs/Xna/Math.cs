@@ -45,8 +45,6 @@ namespace Microsoft.Xna.Framework
 
         public static implicit operator N.Vector3(Vector3 v) => new N.Vector3(v.X, v.Y, v.Z);
         public static implicit operator Vector3(N.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
-
-        public override string ToString() => "{X:" + X + " Y:" + Y + " Z:" + Z + "}";
     }
 
     public struct Vector4
