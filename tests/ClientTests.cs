@@ -36,7 +36,7 @@ namespace Tests
                 Assert.Equal(new Size(1024, 640), client.Window.ClientSize);
                 client.StepUntil(() => client.Console.Contains("Connected: Connected"), "the connection");
                 string id = NetUtility.ToHexString(client.Get<NetClient>("s_client").UniqueIdentifier);
-                Assert.Contains(Server.Connections, line => line.StartsWith(id));
+                Wait.Until(() => Server.Connections.Any(line => line.StartsWith(id)), "the connection in the server's list");
             }
             using (Client again = new Client("alice", false))
                 Assert.Equal("alice", again.ShownName);
