@@ -130,22 +130,21 @@ namespace _RENDAVAN {
         //*********************************************************
         public override void SetVelocityX(float value)
         {
-            // Setting an axis writes the same value to both parts, so GetVelocity then returns
-            // twice it unless value is 0.
+            // The rocket part is cleared, so GetVelocity then returns the value set.
             this.vel.X = value;
-            this.rocketJumpVel.X = value;
+            this.rocketJumpVel.X = 0;
         } //end SetVelocityX
         //*********************************************************
         public override void SetVelocityY(float value)
         {
             this.vel.Y = value;
-            this.rocketJumpVel.Y = value;
+            this.rocketJumpVel.Y = 0;
         } //end SetVelocityY
         //*********************************************************
         public override void SetVelocityZ(float value)
         {
             this.vel.Z = value;
-            this.rocketJumpVel.Z = value;
+            this.rocketJumpVel.Z = 0;
         } //end SetVelocityZ
         //*********************************************************
     } //end Player
