@@ -220,6 +220,12 @@ namespace Tests
 
                 client.Hold("p", 2);
                 Assert.All(client.Me.ownedGuns, Assert.True);
+                client.Hold("8", 2);
+                client.StepUntil(() => client.Get<int>("gunIndex") == 7 && client.Get<GunState>("gunState") == GunState.GUN_STATE_READY, "slot 7");
+                client.Click(1);
+                NetIncomingMessage shot = watcher.Expect(0x10);
+                shot.ReadByte();
+                Assert.Equal(7, shot.ReadByte());
                 GLOBALS.CREATIVE_MODE = false;
                 watcher.Send((byte)0x0a, edit[0], edit[1], edit[2], edit[3], (byte)0);
             }

@@ -1886,7 +1886,8 @@ namespace _RENDAVAN
             gunWaitTillWeCanFire = gun.fireRate;
             animationGunRecoil = gun.animationGunRecoil;
 
-            gun.soundGunFired.Play();
+            if (gun.soundGunFired != null)
+                gun.soundGunFired.Play();
 
             // add a flash particle
             Particle flashParticle = new Particle(players[playerIndex].currentCubeIndex, players[playerIndex].currentRotation, flashModel, Particle.FlashUpdate);
