@@ -152,6 +152,13 @@ namespace Tests
                 int died = client.Get<int>("frameCounter");
                 client.StepUntil(() => !client.Get<bool>("playerIsDead"), "the return", 10000);
                 Assert.InRange(client.Get<int>("frameCounter") - died, 180, 181);
+                NetIncomingMessage position;
+                do
+                {
+                    position = enemy.Expect(0x05);
+                    for (int skipped = 0; skipped < 4 + 1 + 3 * 4 + 1 + 4 * 4 + 2 * 4; skipped++)
+                        position.ReadByte();
+                } while (position.ReadByte() != 0);
                 Assert.Equal(100, client.Me.health);
                 Assert.Equal(new[] { true, false, false, false, false, false, false, false }, client.Me.ownedGuns);
 

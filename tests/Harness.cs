@@ -215,7 +215,7 @@ namespace Tests
         }
 
         /// <summary>A position message as SendPosition writes it, unrotated.</summary>
-        public void Move(Vector3 pos, byte room, int frame, int health = 100)
+        public void Move(Vector3 pos, byte room, int frame, byte health = 100)
         {
             Send((byte)0x05, frame, Index, pos.X, pos.Y, pos.Z, room, 0f, 0f, 0f, 1f, 0f, 0f, health);
         }

@@ -979,8 +979,8 @@ namespace _RENDAVAN
             outmsg.Write(player.leftrightRot);
             outmsg.Write(player.updownRot);
 
-            // 1 byte: health
-            outmsg.Write(player.health);
+            // 1 byte: health, 0 while dead
+            outmsg.Write((byte)Math.Max(0, player.health));
 
             s_client.SendMessage(outmsg, NetDeliveryMethod.Unreliable);
 
