@@ -245,6 +245,8 @@ namespace Tests
             {
                 client.Focus();
                 File.Delete("hc00");
+                client.Hold("l", 2);
+                Assert.Contains("Load failed", client.Console);
                 client.Cubes[4].tiles[1, 2, 3] = 2;
                 client.Hold("p", 2);
                 Assert.Equal(8 * 16 * 16 * 16 * 4, new FileInfo("hc00").Length);

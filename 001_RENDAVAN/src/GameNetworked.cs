@@ -4389,27 +4389,41 @@ namespace _RENDAVAN
             bw.Close();
         }
         /// <summary>
-        /// Reads the same layout, one Int32 per tile, and rebuilds each room after loading it.
+        /// Reads the same layout, one Int32 per tile, and rebuilds each room after loading it. A
+        /// missing or short file is reported on the console and the game goes on.
         /// </summary>
         public void LoadFile()
         {
-            FileStream fs = System.IO.File.OpenRead("hc0" + currentSaveIndex);
-            BinaryReader br = new System.IO.BinaryReader(fs);
-            for (int i = 0; i < 8; i++)
+            FileStream fs = null;
+            try
             {
-                for (int j = 0; j < Cube.numTiles; j++)
+                fs = System.IO.File.OpenRead("hc0" + currentSaveIndex);
+                BinaryReader br = new System.IO.BinaryReader(fs);
+                for (int i = 0; i < 8; i++)
                 {
-                    for (int k = 0; k < Cube.numTiles; k++)
+                    for (int j = 0; j < Cube.numTiles; j++)
                     {
-                        for (int l = 0; l < Cube.numTiles; l++)
+                        for (int k = 0; k < Cube.numTiles; k++)
                         {
-                            cubes[i].tiles[j, k, l] = br.ReadInt32();
+                            for (int l = 0; l < Cube.numTiles; l++)
+                            {
+                                cubes[i].tiles[j, k, l] = br.ReadInt32();
+                            }
                         }
                     }
+                    cubes[i].GenerateGeometry();
                 }
-                cubes[i].GenerateGeometry();
+                br.Close();
             }
-            br.Close();
+            catch (IOException e)
+            {
+                Output("Load failed: " + e.Message);
+            }
+            finally
+            {
+                if (fs != null)
+                    fs.Close();
+            }
         }
 
     }
