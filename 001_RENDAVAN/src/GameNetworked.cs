@@ -299,6 +299,7 @@ namespace _RENDAVAN
                 }
             }
             catch (Exception e) { Console.WriteLine(e); }
+            texture.Dispose();
         }
 
         /// <summary>
@@ -851,7 +852,10 @@ namespace _RENDAVAN
             if (gun_index < 0 || gun_index >= 8 || guns[gun_index] == null)
                 return;
 
-            RaytraceShotTrail(ref r, maxDist, ref totalDist, ref players[player_index].currentCubeIndex, ref players[player_index].currentRotation,
+            // The trace moves its room and rotation along; the shooter's own stay where they are.
+            int cubeIndex = players[player_index].currentCubeIndex;
+            Matrix rotationMatrix = players[player_index].currentRotation;
+            RaytraceShotTrail(ref r, maxDist, ref totalDist, ref cubeIndex, ref rotationMatrix,
               guns[gun_index].particleSetup);
         }
 

@@ -26,7 +26,9 @@ namespace _RENDAVAN
             prompt.Controls.Add(textLabel);
             prompt.Controls.Add(textBox);
             prompt.ShowDialog();
-            return textBox.Text;
+            string answer = textBox.Text;
+            prompt.Dispose();
+            return answer;
         }
     }
 }

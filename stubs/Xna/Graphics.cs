@@ -109,7 +109,7 @@ namespace Microsoft.Xna.Framework.Graphics
             short[] indexData, int indexOffset, int primitiveCount, VertexDeclaration vertexDeclaration) where T : struct { }
     }
 
-    public class Texture2D
+    public class Texture2D : IDisposable
     {
         private readonly int[] pixels;
 
@@ -120,6 +120,9 @@ namespace Microsoft.Xna.Framework.Graphics
         {
             pixels = new int[width * height];
         }
+
+        /// <summary>Holds no device memory, so there is nothing to release.</summary>
+        public void Dispose() { }
 
         public void SetData<T>(T[] data) where T : struct
         {
