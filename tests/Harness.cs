@@ -175,7 +175,7 @@ namespace Tests
         {
             m_client.Start();
             m_client.Connect("127.0.0.1", 14242, m_client.CreateMessage("hail"));
-            Wait.Until(() => { Pump(); return Status == NetConnectionStatus.Connected; }, "the connection");
+            Wait.Until(() => { Pump(); return Status == NetConnectionStatus.Connected || Status == NetConnectionStatus.Disconnected; }, "the connection");
             if (name != null)
             {
                 Send((byte)0x00, name);

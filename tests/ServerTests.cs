@@ -88,6 +88,11 @@ namespace Tests
                     Assert.Equal("second", told.ReadString());
                     Assert.Contains("Player connected: second", Server.Log);
                 }
+                Wire[] others = Enumerable.Range(0, 31).Select(i => new Wire("other" + i)).ToArray();
+                using (Wire extra = new Wire())
+                    Assert.Equal("Server full", extra.Reason);
+                foreach (Wire other in others)
+                    other.Dispose();
                 first.RemoveItem(30);
             }
         }

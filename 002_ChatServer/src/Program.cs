@@ -72,7 +72,7 @@ namespace ChatServer
 			s_masterState = new GameState();
 			
 			NetPeerConfiguration config = new NetPeerConfiguration("chat");
-			config.MaximumConnections = 100;
+			config.MaximumConnections = MAX_PLAYERS;
 			config.Port = 14242;
 
 			s_server = new NetServer(config);
