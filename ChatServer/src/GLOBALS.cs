@@ -23,7 +23,7 @@ namespace ChatServer
         /// <summary>
         /// The gun in slot 0, which every player owns.
         /// </summary>
-        public const int GUN_DEFAULT_LAYER0 = 0;
+        public const int GUN_DEFAULT = 0;
 
         /// <summary>
         /// These shared one-element buffers make the casts unsafe to call from several threads at
@@ -35,10 +35,7 @@ namespace ChatServer
         public const int MAX_CUBES = 8;
         public static int CastToInt(float value)
         {
-            int num = 0;
-
             _floatcast[0] = value;
-            _intcast[0] = num;
             // Copies the raw 4 bytes, so the float's bit pattern is kept exactly rather than
             // rounded; e.g. 1.0f becomes 0x3F800000.
             Buffer.BlockCopy(_floatcast, 0, _intcast, 0, 4);
@@ -48,10 +45,7 @@ namespace ChatServer
 
         public static float CastFromInt(int value)
         {
-            float num = 0f;
-
             _intcast[0] = value;
-            _floatcast[0] = num;
             Buffer.BlockCopy(_intcast, 0, _floatcast, 0, 4);
 
             return _floatcast[0];
@@ -69,8 +63,8 @@ namespace ChatServer
         PLAYER_CONNECTED = 0x00,
         SEND_OWN_NAME = 0x00,
         SEND_OTHER_PLAYER_NAME = 0x01,
-        PROXY = 0x02,
-        STAMP1 = 0x03,
+        PLAYER_DISCONNECTED = 0x02,
+        GAME_STATE = 0x03,
         CHAT_TEXT = 0x04,
         MOVEMENT = 0x05,
         PLAYER_KILLED = 0x06,
@@ -78,7 +72,7 @@ namespace ChatServer
         VOXEL_CHANGE = 0x0a,
         VOXEL_CHANGE_BROADCAST = 0x0b,
         SEND_CUBES_DATA = 0x0c,
-        ITEM1 = 0x0d,
+        ITEM_CREATE = 0x0d,
         ITEM_CHANGE_STATE = 0x0e,
         PLAYER_CHANGE_GUN = 0x0f,
         PLAYER_HIT = 0x10,
@@ -91,13 +85,5 @@ namespace ChatServer
         ENABLE = 1,
         CHANGE_TYPE = 2,
         REMOVE = 3
-    }
-
-    public static class ITEM_TYPE
-    {
-        /// <summary>
-        /// A spawn point: nobody picks it up.
-        /// </summary>
-        public const byte loses_interest_in_killing = GLOBALS.ITEM_TYPE_SPAWN_POSITION;
     }
 }

@@ -19,10 +19,7 @@ namespace ChatServer
         public int pick_up_frame;
 
         public bool enabled = true;
-        /// <summary>
-        /// 2700 frames equals GLOBALS.ITEM_PICK_UP_TIME, 30 * 90.
-        /// </summary>
-        public int wait_frames_reappear = 2700;
+        public int wait_frames_reappear = GLOBALS.ITEM_PICK_UP_TIME;
     }
 
 }

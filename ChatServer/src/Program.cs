@@ -32,7 +32,7 @@ namespace ChatServer
 		static private GameState[,] s_gameStates;
 		static private GameState s_masterState;
 
-		static int MAX_PLAYERS = 32;
+		static int MAX_PLAYERS = GLOBALS.MAX_PLAYERS;
 
 		static public long lastUpTime = 0;
 
@@ -56,19 +56,19 @@ namespace ChatServer
 			for( int i = 0; i < MAX_PLAYERS; ++i )
 				s_players[ i ] = null;
 				
-			s_items = new Item[32];
-			for( int i = 0; i < 32; ++i )
+			s_items = new Item[GLOBALS.MAX_ITEMS];
+			for( int i = 0; i < GLOBALS.MAX_ITEMS; ++i )
 				s_items[i] = null;
 				
 				
-			for( int i = 0; i < 8; ++i )
+			for( int i = 0; i < GLOBALS.MAX_CUBES; ++i )
 				GLOBALS.cubes[ i ] = new Cube();
 				
 			LoadLevel();
 			
 			
 			
-			s_gameStates = new GameState[ 32 , 64 ];
+			s_gameStates = new GameState[ MAX_PLAYERS , GLOBALS.NUMBER_OF_STATES ];
 			s_masterState = new GameState();
 			
 			NetPeerConfiguration config = new NetPeerConfiguration("chat");
@@ -91,7 +91,7 @@ namespace ChatServer
 			
 			
 	
-			for(int i = 0 ; i < 8; ++i )
+			for(int i = 0 ; i < GLOBALS.MAX_CUBES; ++i )
 			{
 				for (int x = 0; x < Cube.numTiles; x++)
 		            for (int y = 0; y < Cube.numTiles; y++)
@@ -99,7 +99,7 @@ namespace ChatServer
 						   output.Write( GLOBALS.cubes[i].tiles[x, y, z] );
 			}
 			
-			for( byte i = 0; i < 32; ++i )
+			for( byte i = 0; i < GLOBALS.MAX_ITEMS; ++i )
 			{
 				bool enabled = false;
 				if( s_items[ i ] != null )
@@ -143,7 +143,7 @@ namespace ChatServer
 			{
 				using (BinaryReader input = new BinaryReader(stream) )
 				{
-					for(int i = 0 ; i < 8; ++i )
+					for(int i = 0 ; i < GLOBALS.MAX_CUBES; ++i )
 					{
 				
 					for (int x = 0; x < Cube.numTiles; x++)
@@ -152,10 +152,9 @@ namespace ChatServer
 						   GLOBALS.cubes[i].tiles[x, y, z] = input.ReadInt32();
 					}
 					
-					for( int i = 0; i < 32; ++i )
+					for( int i = 0; i < GLOBALS.MAX_ITEMS; ++i )
 					{
-						bool enabled = false;
-						enabled = input.ReadBoolean();
+						bool enabled = input.ReadBoolean();
 						
 						if( enabled )
 						{
@@ -171,7 +170,7 @@ namespace ChatServer
 							item.qrotZ = input.ReadSingle();
 							item.qrotW = input.ReadSingle();
 							
-							if( item.index >= 0 && item.index < 32 )
+							if( item.index >= 0 && item.index < GLOBALS.MAX_ITEMS )
 								s_items[ item.index ] = item;
 						}
 					}
@@ -233,7 +232,7 @@ namespace ChatServer
 				if( all.Count > 0 )
 				{
 					NetOutgoingMessage om = s_server.CreateMessage();
-					om.Write((byte)( MsgID.PROXY ));
+					om.Write((byte)( MsgID.PLAYER_DISCONNECTED ));
 					om.Write( index );
 					s_server.SendMessage(om , all, NetDeliveryMethod.ReliableOrdered, 0);
 				}
@@ -243,7 +242,7 @@ namespace ChatServer
 		
 		static private void CreateMessage( NetOutgoingMessage op, GameState masterState, GameState previousState )
 		{
-			op.Write( (byte) ( MsgID.STAMP1 ) );
+			op.Write( (byte) ( MsgID.GAME_STATE ) );
 			
 			op.Write( frameCount );
 			
@@ -267,11 +266,11 @@ namespace ChatServer
 				if( s_masterState != null )
 				{	
 					s_masterState.frameNum = frameCount;
-					for( int i = 0; i < 32; ++i )
+					for( int i = 0; i < MAX_PLAYERS; ++i )
 					{
 						if( s_players[i] != null && s_players[i].IsOnline() )
 						{
-							GameState g = s_gameStates[ i, s_players[i].lastStateRecieved % 64 ];
+							GameState g = s_gameStates[ i, s_players[i].lastStateRecieved % GLOBALS.NUMBER_OF_STATES ];
 						}
 					}
 				}
@@ -281,7 +280,7 @@ namespace ChatServer
 		
 		static private void UpdateItems()
 		{
-			for( int i = 0; i < 32; ++i )
+			for( int i = 0; i < GLOBALS.MAX_ITEMS; ++i )
 			{
 				if( s_items[ i ] != null && !s_items[ i ].enabled )
 				{
@@ -320,11 +319,11 @@ namespace ChatServer
 			Vector3 vector_player = Vector3.Transform( new Vector3( p.posX, p.posY, p.posZ ), Matrix.Invert(m) );
 			
 			
-			for( int i = 0; i < 32; ++i )
+			for( int i = 0; i < GLOBALS.MAX_ITEMS; ++i )
 			{
 				if( s_items[ i ] != null && s_items[ i ].enabled )
 				{
-					if(  s_items[ i ].type != ITEM_TYPE.loses_interest_in_killing && s_items[ i ].currentCubeIndex == p.currentCubeIndex )
+					if(  s_items[ i ].type != GLOBALS.ITEM_TYPE_SPAWN_POSITION && s_items[ i ].currentCubeIndex == p.currentCubeIndex )
 					{
 						q.X = s_items[ i ].qrotX;
 						q.Y = s_items[ i ].qrotY;
@@ -334,7 +333,7 @@ namespace ChatServer
 						m = Matrix.CreateFromQuaternion( q );
 						Vector3 vector_item = Vector3.Transform( new Vector3( s_items[ i ].posX, s_items[ i ].posY, s_items[ i ].posZ ), Matrix.Invert(m) );
 						
-						if( Vector3.Distance( vector_player , vector_item) < 20 )
+						if( Vector3.Distance( vector_player , vector_item) < GLOBALS.ITEM_PICK_UP_DISTANCE )
 						{
 							s_items[ i ].enabled = false;
 							s_items[ i ].pick_up_frame = frameCount;
@@ -427,7 +426,7 @@ namespace ChatServer
 											}
 										}
 										
-										for( int i = 0; i < 8; ++i )//send cubes
+										for( int i = 0; i < GLOBALS.MAX_CUBES; ++i )//send cubes
 										{
 											NetOutgoingMessage om2 = s_server.CreateMessage();
 											om2.Write( (byte) ( MsgID.SEND_CUBES_DATA) );
@@ -443,13 +442,13 @@ namespace ChatServer
 										//flush data
 										s_server.FlushSendQueue();
 										
-										for( int i = 0; i < 32 ; ++i )
+										for( int i = 0; i < GLOBALS.MAX_ITEMS ; ++i )
 										{
 											if( s_items[ i ] != null )
 											{
 												Item s = s_items[ i ];
 												NetOutgoingMessage om2 = s_server.CreateMessage();
-												om2.Write( (byte) ( MsgID.ITEM1 ) );
+												om2.Write( (byte) ( MsgID.ITEM_CREATE ) );
 												om2.Write( s.index ); 
 												om2.Write( s.type ); 
 												om2.Write( s.posX ); 
@@ -464,9 +463,9 @@ namespace ChatServer
 											}
 										}
 										
-										for( int i = 0; i < 32; ++i )
+										for( int i = 0; i < MAX_PLAYERS; ++i )
 										{
-											if( s_players[i] != null && s_players[ i ].currentGun != GLOBALS.GUN_DEFAULT_LAYER0 )
+											if( s_players[i] != null && s_players[ i ].currentGun != GLOBALS.GUN_DEFAULT )
 											{
 												NetOutgoingMessage om2 = s_server.CreateMessage();
 												om2.Write( (byte) ( MsgID.PLAYER_CHANGE_GUN ) );
@@ -529,7 +528,7 @@ namespace ChatServer
 									Player pp = null;
 									byte index = msg.ReadByte(); 
 
-									if ( index >= 0 && index < 32 && s_players[ index ] != null )
+									if ( index >= 0 && index < MAX_PLAYERS && s_players[ index ] != null )
 									{
 										pp = s_players[ index ];
 									}
@@ -617,15 +616,15 @@ namespace ChatServer
 											om.Write( deceased );
 											om.Write( health );
 											
-											if( deceased >= 0 && deceased < 32 && s_players[ deceased ] != null )
+											if( deceased >= 0 && deceased < MAX_PLAYERS && s_players[ deceased ] != null )
 											{
 												if( health >= s_players[ deceased ].health )
-												if( frameCount - s_players[ deceased ].lastTimeKilled > 180 ) // 180 fames = 3 seconds / 60 HZ
+												if( frameCount - s_players[ deceased ].lastTimeKilled > GLOBALS.PLAYER_RESURRECT_TIME ) // 180 fames = 3 seconds / 60 HZ
 												{
 													s_players[ deceased ].lastTimeKilled = frameCount;
 													
 													if( killer != deceased )
-														if( killer >=0 && killer < 32 && s_players[ killer ] != null )
+														if( killer >=0 && killer < MAX_PLAYERS && s_players[ killer ] != null )
 														{
 															s_players[ killer ].frags++;
 														}
@@ -633,7 +632,7 @@ namespace ChatServer
 													NetOutgoingMessage om2 = s_server.CreateMessage();
 													om2.Write( (byte)MsgID.FRAGS );
 													om2.Write( killer );
-													om2.Write( ( killer < 32 && s_players[ killer ] != null ) ? s_players[ killer ].frags : 0 );
+													om2.Write( ( killer < MAX_PLAYERS && s_players[ killer ] != null ) ? s_players[ killer ].frags : 0 );
 													om2.Write( deceased );
 													
 													if( s_server.Connections.Count > 0 )
@@ -665,7 +664,7 @@ namespace ChatServer
 										byte deceased = msg.ReadByte();
 										
 										{
-											if( killer < 32 && s_players[ killer ] != null )
+											if( killer < MAX_PLAYERS && s_players[ killer ] != null )
 											{
 												s_players[ killer ].frags = frags;
 											}
@@ -711,7 +710,7 @@ namespace ChatServer
 									break;
 								}
 								
-								case (byte)(MsgID.ITEM1):
+								case (byte)(MsgID.ITEM_CREATE):
 								{
 									Item item = new Item();
 									
@@ -726,7 +725,7 @@ namespace ChatServer
 									item.qrotZ =  msg.ReadFloat();
 									item.qrotW =  msg.ReadFloat();
 									
-									if( item.index >= 0 && item.index < 32 )
+									if( item.index >= 0 && item.index < GLOBALS.MAX_ITEMS )
 										s_items[ item.index ] = item;
 
 									List<NetConnection> all = s_server.Connections; // get copy
@@ -734,7 +733,7 @@ namespace ChatServer
 									{
 										NetOutgoingMessage om = s_server.CreateMessage();
 
-										om.Write( (byte) ( MsgID.ITEM1 ) );
+										om.Write( (byte) ( MsgID.ITEM_CREATE ) );
 										om.Write( item.index ); 
 										om.Write( item.type ); 
 										om.Write( item.posX ); 
@@ -757,7 +756,7 @@ namespace ChatServer
 									byte command =  msg.ReadByte();
 									byte who =  msg.ReadByte();
 									
-									if( index >= 0 && index < 32 )
+									if( index >= 0 && index < GLOBALS.MAX_ITEMS )
 									if( s_items[ index ] != null )
 									{
 										if( command == (byte) ITEM_COMMAND.CHANGE_TYPE )
@@ -801,11 +800,11 @@ namespace ChatServer
 										s_server.SendMessage(om , all, NetDeliveryMethod.ReliableOrdered, 0);
 									}
 									
-									if( who < 0 ||  who >= 32)
+									if( who < 0 ||  who >= MAX_PLAYERS)
 										break;
 									if( s_players[ who ] == null )
 										break;
-									if( what < 0 || what >= 10 )
+									if( what < 0 || what >= GLOBALS.MAX_GUNS )
 										break;
 									s_players[ who ].currentGun = what;
 									break;
@@ -895,7 +894,7 @@ namespace ChatServer
 		
 		static private void UpdateCubes( byte cube_index, byte x, byte y, byte z, byte type)
 		{
-			if( cube_index < 0 ||  cube_index >= 8 )
+			if( cube_index < 0 ||  cube_index >= GLOBALS.MAX_CUBES )
 				return;
 			
 			if( x >= Cube.numTiles || y >= Cube.numTiles || z >= Cube.numTiles )
@@ -913,7 +912,7 @@ namespace ChatServer
 			for( int i = 0; i < MAX_PLAYERS; ++i )
 				playerWithIndexStillLogged[ i ] = false;
 
-			foreach (NetConnection conn in (List<NetConnection>)(s_server.Connections) )
+			foreach (NetConnection conn in s_server.Connections)
 			{
 				string str = NetUtility.ToHexString(conn.RemoteUniqueIdentifier) + " from " +
 					conn.RemoteEndPoint.ToString() + " [" + conn.Status + "]";
