@@ -35,7 +35,7 @@ namespace _RENDAVAN
         public List<Particle> particles;
 
         /// <summary>
-        /// clr is not used by the shown code.
+        /// clr is not used.
         /// </summary>
         public Cube(Color clr)
         {

@@ -16,7 +16,7 @@ namespace _RENDAVAN
         public const int MAX_ITEMS = 32;
 	
         /// <summary>
-        /// Half of nothing: items use a plain distance check rather than the physics boxes.
+        /// Items use a plain distance check rather than the physics boxes.
         /// </summary>
         public const float ITEM_WIDTH = 12f;        //generic item cube width and height, because items do not use physics motion, only use distance check
         public const float ITEM_HEIGHT = 12f;

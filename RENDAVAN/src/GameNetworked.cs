@@ -114,7 +114,7 @@ namespace _RENDAVAN
         /// byte.MaxValue marks "no index from the server yet". GetPlayer returns null until 0x00
         /// arrives.
         /// </summary>
-        byte playerIndex = (byte)byte.MaxValue;
+        byte playerIndex = byte.MaxValue;
         bool isConnected = false;
         bool playerIsDead = false;
         int playerDeadTime = 0;
@@ -132,7 +132,7 @@ namespace _RENDAVAN
         /// <summary>
         /// Per-target damage totals for one trigger pull, cleared before each shot.
         /// </summary>
-        int[] _damage_to_players = new int[32];
+        int[] _damage_to_players = new int[GLOBALS.MAX_PLAYERS];
 
         public GameNetworked()
         {
@@ -150,13 +150,13 @@ namespace _RENDAVAN
             _floatcast = new float[1];
             _intcast = new int[1];
             gameState = new int[10];
-            players = new Player[32];
-            for (int i = 0; i < 32; i++)
+            players = new Player[GLOBALS.MAX_PLAYERS];
+            for (int i = 0; i < GLOBALS.MAX_PLAYERS; i++)
             {
                 players[i] = null;
             }
-            items = new Item[32];
-            for (int i = 0; i < 32; i++)
+            items = new Item[GLOBALS.MAX_ITEMS];
+            for (int i = 0; i < GLOBALS.MAX_ITEMS; i++)
             {
                 items[i] = null;
             }
@@ -171,7 +171,7 @@ namespace _RENDAVAN
                 playerName = "anon";
             playerName = Prompt.ShowDialog("Enter username", "Username", playerName);
             SaveTxtFile("player_name.txt", playerName);
-            playerIndex = (byte)byte.MaxValue;
+            playerIndex = byte.MaxValue;
             string connectIP = ReadTxtFile("server_ip.txt");
             if (connectIP == "")
                 connectIP = "127.0.0.1";
@@ -218,7 +218,7 @@ namespace _RENDAVAN
             if (index == playerIndex)
             {
                 playerIsDead = true;
-                playerDeadTime = frameCounter - 180 + 10;
+                playerDeadTime = frameCounter - GLOBALS.PLAYER_RESURRECT_TIME + 10;
             }
         }
 
@@ -239,7 +239,7 @@ namespace _RENDAVAN
 
             List<int> freeRespawnPoints = new List<int>();
 
-            for (int i = 0; i < 32; ++i)
+            for (int i = 0; i < GLOBALS.MAX_ITEMS; ++i)
             {
                 if (items[i] != null && items[i].type == 13)
                 {
@@ -469,7 +469,7 @@ namespace _RENDAVAN
                         {
                             byte messageSenderIndex = msg.ReadByte();
 
-                            if (messageSenderIndex < 32 && players[messageSenderIndex] != null)
+                            if (messageSenderIndex < GLOBALS.MAX_PLAYERS && players[messageSenderIndex] != null)
                             {
                                 Output("Player disconnected: " + players[messageSenderIndex].name);
                                 players[messageSenderIndex] = null;
@@ -502,7 +502,7 @@ namespace _RENDAVAN
                             // Position updates travel unreliably and may arrive out of order. Only
                             // a frame number newer than the last stored one is applied, so late
                             // packets are dropped. CreatePlayer resets the stored number to 0.
-                            if ((0 <= playerIndex) && (playerIndex < 32) && (players[playerIndex] != null) && (players[playerIndex].frameCount < frameNumber))
+                            if ((0 <= playerIndex) && (playerIndex < GLOBALS.MAX_PLAYERS) && (players[playerIndex] != null) && (players[playerIndex].frameCount < frameNumber))
                             {
                                 players[playerIndex].frameCount = frameNumber;
 
@@ -550,7 +550,7 @@ namespace _RENDAVAN
                                 // Health is reduced locally from the damage message. The health >
                                 // 0 guard stops a dead player from being killed again and
                                 // replaying the death sound.
-                                if (playerHitIndex < 32 && players[playerHitIndex] != null)
+                                if (playerHitIndex < GLOBALS.MAX_PLAYERS && players[playerHitIndex] != null)
                                 {
                                     if (playerHitIndex == playerIndex)
                                     {
@@ -597,14 +597,14 @@ namespace _RENDAVAN
                             byte playerDiedIndex = msg.ReadByte();
 
 
-                            if ((0 <= playerGotKillIndex) && (playerGotKillIndex < 32) && (players[playerGotKillIndex] != null))
+                            if ((0 <= playerGotKillIndex) && (playerGotKillIndex < GLOBALS.MAX_PLAYERS) && (players[playerGotKillIndex] != null))
                             {
                                 players[playerGotKillIndex].frags = playerGotKillTotalFrag;
                             }
 
-                            if ((0 <= playerDiedIndex) && (playerDiedIndex < 32) &&
+                            if ((0 <= playerDiedIndex) && (playerDiedIndex < GLOBALS.MAX_PLAYERS) &&
                                 (players[playerDiedIndex] != null) &&
-                                (0 <= playerGotKillIndex) && (playerGotKillIndex < 32) &&
+                                (0 <= playerGotKillIndex) && (playerGotKillIndex < GLOBALS.MAX_PLAYERS) &&
                                 (players[playerGotKillIndex] != null))
                             {
                                 String killText = players[playerGotKillIndex].name + " KILLED " + players[playerDiedIndex].name;
@@ -689,7 +689,7 @@ namespace _RENDAVAN
                             Quaternion rotQuat = new Quaternion(msg.ReadFloat(), msg.ReadFloat(), msg.ReadFloat(), msg.ReadFloat());
                             item.currentRotation = Matrix.CreateFromQuaternion(rotQuat);
 
-                            if (item_index >= 0 && item_index < 32 && cube_index < 8)
+                            if (item_index >= 0 && item_index < GLOBALS.MAX_ITEMS && cube_index < 8)
                             {
                                 items[item_index] = item;
                             }
@@ -706,7 +706,7 @@ namespace _RENDAVAN
                             byte integer_param = msg.ReadByte();
                             // Item operations: 0 disables (someone picked it up), 1 re-enables, 2
                             // sets a new type, 3 deletes.
-                            if (item_index < 0 || item_index >= 32)
+                            if (item_index < 0 || item_index >= GLOBALS.MAX_ITEMS)
                                 break;
                             if (items[item_index] == null)
                                 break;
@@ -748,7 +748,7 @@ namespace _RENDAVAN
                             byte player_index = msg.ReadByte();
                             byte gun_index = msg.ReadByte();
 
-                            if (player_index < 0 || player_index >= 32 || gun_index < 0 || gun_index >= 8 || players[player_index] == null || guns[gun_index] == null)
+                            if (player_index < 0 || player_index >= GLOBALS.MAX_PLAYERS || gun_index < 0 || gun_index >= GLOBALS.MAX_GUNS || players[player_index] == null || guns[gun_index] == null)
                                 break;
 
                             players[player_index].currentGun = gun_index;
@@ -780,9 +780,9 @@ namespace _RENDAVAN
                             // total dist
                             float total_dist = msg.ReadFloat();
 
-                            if (gun_index < 0 || gun_index >= 8 || guns[gun_index] == null)
+                            if (gun_index < 0 || gun_index >= GLOBALS.MAX_GUNS || guns[gun_index] == null)
                                 break;
-                            if (player_index >= 32 || players[player_index] == null)
+                            if (player_index >= GLOBALS.MAX_PLAYERS || players[player_index] == null)
                                 break;
                             // Instant-hit guns only need the trail redrawn. Projectile guns get a
                             // bullet created locally for display.
@@ -823,7 +823,7 @@ namespace _RENDAVAN
 
                             // The 0x11 explosion is rejected for a bad gun or room index. The
                             // bounds checks come after all fields are read.
-                            if (bullet.gunIndex < 0 || bullet.gunIndex >= 8 || guns[bullet.gunIndex] == null)
+                            if (bullet.gunIndex < 0 || bullet.gunIndex >= GLOBALS.MAX_GUNS || guns[bullet.gunIndex] == null)
                                 break;
                             if (bullet.cubeIndex < 0 || bullet.cubeIndex >= 8)
                                 break;
@@ -846,10 +846,10 @@ namespace _RENDAVAN
                 return;
             float totalDist = 0;
 
-            if (player_index < 0 || player_index >= 32 || players[player_index] == null)
+            if (player_index < 0 || player_index >= GLOBALS.MAX_PLAYERS || players[player_index] == null)
                 return;
 
-            if (gun_index < 0 || gun_index >= 8 || guns[gun_index] == null)
+            if (gun_index < 0 || gun_index >= GLOBALS.MAX_GUNS || guns[gun_index] == null)
                 return;
 
             // The trace moves its room and rotation along; the shooter's own stay where they are.
@@ -870,7 +870,7 @@ namespace _RENDAVAN
             Player player = GetPlayer();
             if (player == null)
                 return;
-            if (item_index >= 0 && item_index < 32 && items[item_index] != null)
+            if (item_index >= 0 && item_index < GLOBALS.MAX_ITEMS && items[item_index] != null)
             {
                 Item item = items[item_index];
                 // guns 
@@ -880,7 +880,7 @@ namespace _RENDAVAN
                     soundWeaponPickUp.Play();
                     bool equippedGun = false;
                     int gun_index = item.type;
-                    if (gun_index >= 0 && gun_index < 8)
+                    if (gun_index >= 0 && gun_index < GLOBALS.MAX_GUNS)
                     {
                         if (!(player.ownedGuns[gun_index]))
                         {
@@ -901,14 +901,14 @@ namespace _RENDAVAN
                     // health medkit
                     if (player.health < 100)
                     {
-                        player.health = Math.Min(100, player.health + 25);
+                        player.health = Math.Min(100, player.health + GLOBALS.ITEM_HEALTH_SMALL);
                     }
                     soundMedikitSmall.Play();
                 }
                 else if (item.type == 12)
                 {
                     // extra health medkit
-                    player.health = Math.Min(150, player.health + 60);
+                    player.health = Math.Min(GLOBALS.PLAYER_HEATH_MAX_WITH_LARGE_MEDIKIT, player.health + GLOBALS.ITEM_HEALTH_LARGE);
                     soundMedikitLarge.Play();
                 }
             }
@@ -997,18 +997,14 @@ namespace _RENDAVAN
         /// </summary>
         public int CastToInt(float value)
         {
-            int result = 0;
             _floatcast[0] = value;
-            _intcast[0] = result;
             Buffer.BlockCopy(_floatcast, 0, _intcast, 0, 4);
             return _intcast[0];
         }
 
         public float CastFromInt(int value)
         {
-            float result = 0;
             _intcast[0] = value;
-            _floatcast[0] = result;
             Buffer.BlockCopy(_intcast, 0, _floatcast, 0, 4);
             return _floatcast[0];
         }
@@ -1057,13 +1053,13 @@ namespace _RENDAVAN
         /// </summary>
         public Player GetPlayer()
         {
-            if (playerIndex < 0 || playerIndex >= 32)
+            if (playerIndex < 0 || playerIndex >= GLOBALS.MAX_PLAYERS)
                 return null;
             return players[playerIndex];
         }
         public Gun GetGun()
         {
-            if (gunIndex < 0 || gunIndex > 8)
+            if (gunIndex < 0 || gunIndex > GLOBALS.MAX_GUNS)
                 return null;
             return guns[gunIndex];
         }
@@ -1223,8 +1219,8 @@ namespace _RENDAVAN
 
             // A gun's slot number is also the item type that gives it and the number key (1 to 7)
             // that selects it.
-            guns = new Gun[8];
-            for (int i = 0; i < 8; ++i)
+            guns = new Gun[GLOBALS.MAX_GUNS];
+            for (int i = 0; i < GLOBALS.MAX_GUNS; ++i)
             {
                 Gun gun = new Gun();
                 guns[i] = gun;
@@ -1473,7 +1469,7 @@ namespace _RENDAVAN
             {
                 // The local player comes back once more than 180 frames have passed since death,
                 // about three seconds at XNA's default 60 updates per second.
-                if (frameCounter - playerDeadTime > 180)
+                if (frameCounter - playerDeadTime > GLOBALS.PLAYER_RESURRECT_TIME)
                 {
                     ResurrectPlayer();
                 }
@@ -1500,12 +1496,12 @@ namespace _RENDAVAN
                         player.health -= 1;
                     }
                 }
-                if (player.health < 45)
+                if (player.health < GLOBALS.SOUND_HEART_BEAT_LIMIT)
                 {
                     // Heartbeat volume rises as health falls below 45. Health 44 gives f = 0.97
                     // and volume 0.03. Health 27.5 gives volume 0.5. Health 10 or less gives the
                     // full volume of 1.
-                    float f = (player.health - 10) / 35.0f;
+                    float f = (player.health - GLOBALS.SOUND_HEART_BEAT_LOWEST) / 35.0f;
                     soundHeartBeat.Volume = Math.Min(Math.Max(1.0f - f, 0.0f), 1.0f);
                     soundHeartBeat.Play();
                 }
@@ -1517,12 +1513,12 @@ namespace _RENDAVAN
                 {
                     // Gravity adds -0.07 per frame until the fall speed reaches -10. Rising jump
                     // speed tracked in temp_jumpVelocity decays at the same rate.
-                    if (players[playerIndex].GetVelocity().Y > -10)
+                    if (players[playerIndex].GetVelocity().Y > GLOBALS.TERMINAL_VELOCITY)
                     {
-                        players[playerIndex].vel.Y -= 0.07f;
+                        players[playerIndex].vel.Y += GLOBALS.PLAYER_GRAVITY;
                         if (players[playerIndex].temp_jumpVelocity > 0)
                         {
-                            players[playerIndex].temp_jumpVelocity -= 0.07f;
+                            players[playerIndex].temp_jumpVelocity += GLOBALS.PLAYER_GRAVITY;
                         }
                     }
                 }
@@ -1536,8 +1532,8 @@ namespace _RENDAVAN
                 // = 1.15 is taken off at once.
                 if (isJumping && players[playerIndex].GetIsOnGround())
                 {
-                    players[playerIndex].vel.Y = 1.85f;
-                    players[playerIndex].temp_jumpVelocity = 1.85f;
+                    players[playerIndex].vel.Y = GLOBALS.JUMP_VELOCITY;
+                    players[playerIndex].temp_jumpVelocity = GLOBALS.JUMP_VELOCITY;
                 }
                 else if (!isJumping && players[playerIndex].temp_jumpVelocity > 0)
                 {
@@ -1697,9 +1693,9 @@ namespace _RENDAVAN
 
                         outmsg.Write((byte)bullet.playerIndex);
                         outmsg.Write((byte)bullet.gunIndex);
-                        outmsg.Write((float)bullet.pos.X);
-                        outmsg.Write((float)bullet.pos.Y);
-                        outmsg.Write((float)bullet.pos.Z);
+                        outmsg.Write(bullet.pos.X);
+                        outmsg.Write(bullet.pos.Y);
+                        outmsg.Write(bullet.pos.Z);
                         outmsg.Write((byte)bullet.cubeIndex);
                         Quaternion rot;
                         Vector3 scale;
@@ -1718,7 +1714,7 @@ namespace _RENDAVAN
                     }
                     else
                     {
-                        if (collidingPlayerIndex > -1 && collidingPlayerIndex < 32 && players[collidingPlayerIndex] != null)
+                        if (collidingPlayerIndex > -1 && collidingPlayerIndex < GLOBALS.MAX_PLAYERS && players[collidingPlayerIndex] != null)
                         {
                             collidingTilePos = players[collidingPlayerIndex].pos;
 
@@ -1728,7 +1724,7 @@ namespace _RENDAVAN
                             {
                                 int damage = 10;
                                 Gun gun = null;
-                                if (bullet.gunIndex >= 0 && bullet.gunIndex < 8)
+                                if (bullet.gunIndex >= 0 && bullet.gunIndex < GLOBALS.MAX_GUNS)
                                 {
                                     gun = guns[bullet.gunIndex];
                                 }
@@ -1846,12 +1842,12 @@ namespace _RENDAVAN
 
         private void PlayerFiredGun(byte player_index)
         {
-            if (player_index >= 0 && player_index < 32 &&
+            if (player_index >= 0 && player_index < GLOBALS.MAX_PLAYERS &&
                 players[player_index] != null)
             {
                 Player player = players[player_index];
 
-                if (player.currentGun >= 0 && player.currentGun < 8 && guns[player.currentGun] != null)
+                if (player.currentGun >= 0 && player.currentGun < GLOBALS.MAX_GUNS && guns[player.currentGun] != null)
                 {
                     Gun gun = guns[player.currentGun];
                     if (gun.soundGunFired != null)
@@ -1912,7 +1908,7 @@ namespace _RENDAVAN
             Vector3 gunForward = forward;
             int shootingPlayerIndex = -1;
             int gunDamageIndex = 0;
-            for (int i = 0; i < 32; ++i)
+            for (int i = 0; i < GLOBALS.MAX_PLAYERS; ++i)
             {
                 _damage_to_players[i] = 0;
             }
@@ -1997,7 +1993,7 @@ namespace _RENDAVAN
                 {
                     // One message per damaged player, each with fired = true. Receivers play the
                     // firing sound for each of these messages.
-                    for (int i = 0; i < 32; ++i)
+                    for (int i = 0; i < GLOBALS.MAX_PLAYERS; ++i)
                     {
                         if (_damage_to_players[i] != 0)
                         {
@@ -2061,7 +2057,7 @@ namespace _RENDAVAN
             {
                 return;
             }
-            if (gun_index < 0 || gun_index >= 8)
+            if (gun_index < 0 || gun_index >= GLOBALS.MAX_GUNS)
                 return;
 
             if (GetPlayer() == null)
@@ -2114,7 +2110,7 @@ namespace _RENDAVAN
                 result = true;
             }
 
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < GLOBALS.MAX_PLAYERS; i++)
             {
                 if (players[i] != null)
                 {
@@ -2927,7 +2923,7 @@ namespace _RENDAVAN
                 }
                 Vector3 fpos = collidingTilePos - stopDir * Cube.size;
                 bool isEmpty = true;
-                for (int i = 0; i < 32; ++i)
+                for (int i = 0; i < GLOBALS.MAX_ITEMS; ++i)
                 {
                     if (items[i] != null && items[i].currentCubeIndex == cubeIndex)
                     {
@@ -2989,7 +2985,7 @@ namespace _RENDAVAN
 
                     int new_item_index = -1;
 
-                    for (int i = 0; i < 32; ++i)
+                    for (int i = 0; i < GLOBALS.MAX_ITEMS; ++i)
                     {
                         if (items[i] == null)
                         {
@@ -2999,7 +2995,7 @@ namespace _RENDAVAN
                         }
                     }
 
-                    if (new_item_index >= 0 && new_item_index < 32)
+                    if (new_item_index >= 0 && new_item_index < GLOBALS.MAX_ITEMS)
                     {
                         // 0x0d network message : create item message
                         // 1 byte: item index
@@ -3076,11 +3072,11 @@ namespace _RENDAVAN
                 // Vector3.Up, which CreateLookAt uses as its up vector.
                 if (MathHelper.ToDegrees(players[playerIndex].updownRot) > 88)
                 {
-                    players[playerIndex].updownRot = (float)MathHelper.ToRadians(88);
+                    players[playerIndex].updownRot = MathHelper.ToRadians(88);
                 }
                 else if (MathHelper.ToDegrees(players[playerIndex].updownRot) < -88)
                 {
-                    players[playerIndex].updownRot = (float)MathHelper.ToRadians(-88);
+                    players[playerIndex].updownRot = MathHelper.ToRadians(-88);
                 }
                 Mouse.SetPosition(device.Viewport.Width / 2, device.Viewport.Height / 2);
 
@@ -3170,7 +3166,7 @@ namespace _RENDAVAN
                 if (keyboardState.IsKeyDown(Keys.P) && !oldKeyState.IsKeyDown(Keys.P) && GetPlayer() != null)
                 {
                     // All weapons in editing mode
-                    for (int i = 0; i < 8; ++i)
+                    for (int i = 0; i < GLOBALS.MAX_GUNS; ++i)
                     {
                         GetPlayer().ownedGuns[i] = true;
                     }
@@ -3437,7 +3433,7 @@ namespace _RENDAVAN
                     spriteBatch.DrawString(msgFont, playerHealth, new Vector2(16.0f, 32.0f), Color.White);
 
                     string top_names = "";
-                    for (int i = 0; i < 32; ++i)
+                    for (int i = 0; i < GLOBALS.MAX_PLAYERS; ++i)
                     {
                         if (players[i] != null)
                         {
@@ -3457,7 +3453,7 @@ namespace _RENDAVAN
                         {
                             // Kill messages stay for 600 frames. The expired ones are still shown
                             // this frame and removed after the draw.
-                            if ((frameCounter - messages[i].frameCount) > 600)
+                            if ((frameCounter - messages[i].frameCount) > GLOBALS.MESSAGE_DISPLAY_TIME)
                             {
                                 deadMessages.Add(messages[i]);
                             }
@@ -3578,7 +3574,7 @@ namespace _RENDAVAN
         /// </summary>
         public void DrawPlayers(int cubeIndex, Matrix worldMatrix, int recursionDepth)
         {
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < GLOBALS.MAX_PLAYERS; i++)
             {
                 if (recursionDepth <= 1 && i == playerIndex)
                 {
@@ -3625,7 +3621,7 @@ namespace _RENDAVAN
 
                 Gun gun = null;
 
-                if (player.currentGun >= 0 && player.currentGun < 8)
+                if (player.currentGun >= 0 && player.currentGun < GLOBALS.MAX_GUNS)
                 {
                     gun = guns[player.currentGun];
                 }
@@ -3655,7 +3651,7 @@ namespace _RENDAVAN
             }
 
             // Draw items:
-            for (int i = 0; i < 32; ++i)
+            for (int i = 0; i < GLOBALS.MAX_ITEMS; ++i)
             {
                 if (items[i] != null)
                 {
@@ -3688,7 +3684,7 @@ namespace _RENDAVAN
                         effect.Parameters["xWorld"].SetValue(tempWorld);
                         Gun gun = null;
                         int gun_index = item.type;
-                        if (gun_index >= 0 && gun_index < 8)
+                        if (gun_index >= 0 && gun_index < GLOBALS.MAX_GUNS)
                         {
                             gun = guns[gun_index];
                         }
@@ -3858,7 +3854,7 @@ namespace _RENDAVAN
                 device.DepthStencilState = depthStencilState;
                 device.BlendState = BlendState.Opaque;
             }
-            if (recursionDepth < 3)
+            if (recursionDepth < GLOBALS.DRAW_RECURSION_DEPTH)
             {
                 Vector3 cameraPos = Vector3.Transform(new Vector3(0, 0, 0), worldMatrix);
                 foreach (CubeInfo adjacentCube in cubes[cubeIndex].adjacentCubes)
@@ -4043,9 +4039,9 @@ namespace _RENDAVAN
             Vector3 pos = Vector3.Transform(bullet.pos - shift * Cube.numTiles * Cube.size, Matrix.Invert(curMatrix));
 
             float radiusSq = radius * radius;
-            for (int i1 = 0; i1 < players.Length; i1++)
+            for (int i = 0; i < players.Length; i++)
             {
-                Player player = players[i1];
+                Player player = players[i];
                 if (player != null)
                 {
                     if (cubeIndex == player.currentCubeIndex)
@@ -4056,15 +4052,15 @@ namespace _RENDAVAN
                         // Process player:
                         if (diff.LengthSquared() < radiusSq)
                         {
-                            if (i1 == playerIndex)
+                            if (i == playerIndex)
                             {
-                                Vector3 DIFF = diff;
-                                DIFF.Normalize();
-                                DIFF = Vector3.Transform(DIFF, player.currentRotation);
+                                Vector3 pushDir = diff;
+                                pushDir.Normalize();
+                                pushDir = Vector3.Transform(pushDir, player.currentRotation);
                                 // The push falls off linearly from the centre and is capped at 10
                                 // per explosion.
                                 float rocket_jump_f = 1.0f - diff.Length() / radius;
-                                players[playerIndex].rocketJumpVel += DIFF * Math.Min(rocket_jump_f * guns[bullet.gunIndex].bulletRocketJumpForce, 10.0f);
+                                players[playerIndex].rocketJumpVel += pushDir * Math.Min(rocket_jump_f * guns[bullet.gunIndex].bulletRocketJumpForce, GLOBALS.ROCKET_JUMP_MAX_VELOCITY);
                             }
 
                             // Damage the player
@@ -4090,7 +4086,7 @@ namespace _RENDAVAN
                                 outmsg.Write((byte)bullet.playerIndex);
                                 outmsg.Write(false);
                                 outmsg.Write(true);
-                                outmsg.Write((byte)i1);
+                                outmsg.Write((byte)i);
                                 outmsg.Write((byte)damage);
 
                                 s_client.SendMessage(outmsg, NetDeliveryMethod.ReliableUnordered);

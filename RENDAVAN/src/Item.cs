@@ -3,13 +3,13 @@ using Microsoft.Xna.Framework.Graphics;
 namespace _RENDAVAN
 {
     /// <summary>
-    /// A pickup with a physics box. Type 0 is the only value set in the shown code.
+    /// A pickup with a physics box. The constructor sets type 0; callers set the real type.
     /// </summary>
     public class Item : PhysicsBox
     {
         public int type;
         /// <summary>
-        /// Starts true. The shown code never changes it.
+        /// Cleared while the item is picked up, and set again when it comes back.
         /// </summary>
         public bool enabled = true;
 

@@ -18,8 +18,8 @@ namespace _RENDAVAN {
         public float leftrightRot;           //player left-right rotation
         public float updownRot;              //player up-down rotation
         //---------------------------------------------------------
-        public bool[] ownedGuns = new bool[(int)GLOBALS.MAX_GUNS];
-        public static bool[] defaultOwnedGuns = new bool[(int)GLOBALS.MAX_GUNS];
+        public bool[] ownedGuns = new bool[GLOBALS.MAX_GUNS];
+        public static bool[] defaultOwnedGuns = new bool[GLOBALS.MAX_GUNS];
         //---------------------------------------------------------        
         public bool isCrouching;
         /// <summary>
