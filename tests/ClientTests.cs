@@ -22,7 +22,7 @@ namespace Tests
         }
 
         [Fact]
-        public void C01_StartAsksForNameAndAddressSavesThemOpensTheWindowAndConnects() => Wait.OnGameThread(() =>
+        public void StartAsksForNameAndAddressSavesThemOpensTheWindowAndConnects() => Wait.OnGameThread(() =>
         {
             File.Delete("player_name.txt");
             File.Delete("server_ip.txt");
@@ -43,7 +43,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C02_JoinTakesRoomsItemsAndPlayersAndSpawnsAtASpawnPoint() => Wait.OnGameThread(() =>
+        public void JoinTakesRoomsItemsAndPlayersAndSpawnsAtASpawnPoint() => Wait.OnGameThread(() =>
         {
             using (Wire host = new Wire("host"))
             {
@@ -66,7 +66,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C03_KeysMoveJumpAndCrouchAndPositionsGoBothWays() => Wait.OnGameThread(() =>
+        public void KeysMoveJumpAndCrouchAndPositionsGoBothWays() => Wait.OnGameThread(() =>
         {
             using (Wire other = new Wire("other"))
             using (Client client = new Client("mover"))
@@ -100,7 +100,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C04_NumberKeysSwitchOwnedGunsAndTheLeftButtonHitsAndShowsShots() => Wait.OnGameThread(() =>
+        public void NumberKeysSwitchOwnedGunsAndTheLeftButtonHitsAndShowsShots() => Wait.OnGameThread(() =>
         {
             using (Wire target = new Wire("target"))
             using (Client client = new Client("gunner"))
@@ -138,7 +138,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C05_DamageHurtsAndKillsTheDeadComeBackAndHealthAbove100Drains() => Wait.OnGameThread(() =>
+        public void DamageHurtsAndKillsTheDeadComeBackAndHealthAbove100Drains() => Wait.OnGameThread(() =>
         {
             using (Wire enemy = new Wire("enemy"))
             using (Client client = new Client("victim"))
@@ -173,7 +173,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C06_WalkingOntoAnItemPicksItUp() => Wait.OnGameThread(() =>
+        public void WalkingOntoAnItemPicksItUp() => Wait.OnGameThread(() =>
         {
             using (Wire host = new Wire("host"))
             using (Client client = new Client("picker"))
@@ -187,7 +187,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C07_FragsReplaceTheTotalAndShowTheKillAndTheFrameRateIsCounted() => Wait.OnGameThread(() =>
+        public void FragsReplaceTheTotalAndShowTheKillAndTheFrameRateIsCounted() => Wait.OnGameThread(() =>
         {
             using (Wire rival = new Wire("rival"))
             using (Client client = new Client("scorer"))
@@ -202,7 +202,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C08_CreativeModeFliesAddsWheelTilesAndGivesEveryGun() => Wait.OnGameThread(() =>
+        public void CreativeModeFliesAddsWheelTilesAndGivesEveryGun() => Wait.OnGameThread(() =>
         {
             using (Wire watcher = new Wire("watcher"))
             using (Client client = new Client("builder"))
@@ -239,7 +239,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C09_PSavesTheRoomsAndLLoadsThem() => Wait.OnGameThread(() =>
+        public void PSavesTheRoomsAndLLoadsThem() => Wait.OnGameThread(() =>
         {
             using (Client client = new Client("saver"))
             {
@@ -258,7 +258,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C10_F11AndTheAutomaticShotWriteScreenshots() => Wait.OnGameThread(() =>
+        public void F11AndTheAutomaticShotWriteScreenshots() => Wait.OnGameThread(() =>
         {
             string folder = Path.Combine(Server.Root, "screenshots");
             Directory.CreateDirectory(Path.Combine(folder, "autoshots"));
@@ -280,7 +280,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C11_EscExitsAndAPlayerWhoLeavesDisappears() => Wait.OnGameThread(() =>
+        public void EscExitsAndAPlayerWhoLeavesDisappears() => Wait.OnGameThread(() =>
         {
             Wire leaver = new Wire("leaver");
             using (Client client = new Client("stayer"))
@@ -309,7 +309,7 @@ namespace Tests
         });
 
         [Fact]
-        public void C12_SendChatsToTheServerAndTheOtherClientsReportIt() => Wait.OnGameThread(() =>
+        public void SendChatsToTheServerAndTheOtherClientsReportIt() => Wait.OnGameThread(() =>
         {
             using (Client hearer = new Client("hearer"))
             using (Client talker = new Client("talker"))

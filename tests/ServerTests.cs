@@ -25,7 +25,7 @@ namespace Tests
             shooter.Send((byte)0x06, shooter.Index, false, true, victim, damage);
 
         [Fact]
-        public void S01_StartOpensTheWindowAndWritesTheDefaultLevel()
+        public void StartOpensTheWindowAndWritesTheDefaultLevel()
         {
             Assert.True(Server.Do(a => InServer.Form.Visible));
             Assert.Equal(new[] { "Start", "Settings" }, Server.Do(a => InServer.Form.Controls.OfType<Button>().Select(b => b.Text).ToArray()));
@@ -42,7 +42,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S02_StartListensListsConnectionsAndDropsLeavers()
+        public void StartListensListsConnectionsAndDropsLeavers()
         {
             using (Wire stays = new Wire("stays"))
             {
@@ -58,7 +58,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S03_JoinSendsTheIndexPlayersRoomsAndItemsAndTellsTheOthers()
+        public void JoinSendsTheIndexPlayersRoomsAndItemsAndTellsTheOthers()
         {
             using (Wire first = new Wire("first"))
             {
@@ -98,7 +98,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S04_MovementIsRelayedAndNearItemsArePickedUpAndComeBack()
+        public void MovementIsRelayedAndNearItemsArePickedUpAndComeBack()
         {
             using (Wire walker = new Wire("walker"))
             using (Wire other = new Wire("other"))
@@ -127,7 +127,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S05_DamageIsRelayedAndAKillCountsAFrag()
+        public void DamageIsRelayedAndAKillCountsAFrag()
         {
             using (Wire killer = new Wire("killer"))
             using (Wire victim = new Wire("victim"))
@@ -155,7 +155,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S06_FragsAreStoredAndRelayed()
+        public void FragsAreStoredAndRelayed()
         {
             using (Wire scorer = new Wire("scorer"))
             using (Wire other = new Wire("other"))
@@ -176,7 +176,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S07_TileEditsAreStoredBroadcastAndSaved()
+        public void TileEditsAreStoredBroadcastAndSaved()
         {
             using (Wire editor = new Wire("editor"))
             {
@@ -193,7 +193,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S08_ItemsAreStoredBroadcastChangedRemovedAndSaved()
+        public void ItemsAreStoredBroadcastChangedRemovedAndSaved()
         {
             using (Wire editor = new Wire("editor"))
             using (Wire other = new Wire("other"))
@@ -228,7 +228,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S09_GunChangesAreRelayedAndRememberedForNewcomers()
+        public void GunChangesAreRelayedAndRememberedForNewcomers()
         {
             using (Wire changer = new Wire("changer"))
             using (Wire other = new Wire("other"))
@@ -247,7 +247,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S10_ShotTrailsAndExplosionsAreRelayedToTheOthers()
+        public void ShotTrailsAndExplosionsAreRelayedToTheOthers()
         {
             using (Wire shooter = new Wire("shooter"))
             using (Wire other = new Wire("other"))
@@ -269,7 +269,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S11_ChatIsLoggedAndRelayedToTheOthers()
+        public void ChatIsLoggedAndRelayedToTheOthers()
         {
             using (Wire talker = new Wire("talker"))
             using (Wire other = new Wire("other"))
@@ -282,7 +282,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S12_SettingsButtonShowsAndHidesTheSettings()
+        public void SettingsButtonShowsAndHidesTheSettings()
         {
             Server.Click("Settings");
             Assert.True(Server.Do(a => Settings() != null && Settings().Visible));
@@ -294,7 +294,7 @@ namespace Tests
         static Form Settings() => Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Text == "Chat server settings");
 
         [Fact]
-        public void S13_ClosingSavesTheLevelAndDisconnectsTheClients()
+        public void ClosingSavesTheLevelAndDisconnectsTheClients()
         {
             using (Wire player = new Wire("player"))
             {
